@@ -1,0 +1,33 @@
+using System;
+using System.Security;
+using System.Security.Cryptography;
+using System.Runtime.InteropServices;
+
+namespace AIAHostLib
+{
+    /// <summary>
+    /// The ISFError interface
+    /// </summary>
+    [ComImport]
+    [Guid("A0EF33A0-A1DE-471E-BC0B-7F18B4DC4E40")]
+    public interface ISFError
+    {
+        /// <summary>
+        /// Code
+        /// </summary>
+        /// <value> HRESULT.</value>
+        int Code { [DispId(1)] get; [DispId(1)] [param: In] set; }
+
+        /// <summary>
+        /// Title
+        /// </summary>
+        /// <value> error summary.</value>
+        string Title { [DispId(4)] [return: MarshalAs(UnmanagedType.BStr)] get; [DispId(4)] [param: MarshalAs(UnmanagedType.BStr), In] set; }
+
+        /// <summary>
+        /// Description
+        /// </summary>
+        /// <value> error description. </value>
+        string Description { [DispId(5)] [return: MarshalAs(UnmanagedType.BStr)] get; [DispId(5)] [param: MarshalAs(UnmanagedType.BStr), In] set; }
+    }
+}
