@@ -4,7 +4,6 @@ using pellenix.licensing;
 using pellenix.system;
 
 using pellenix.publisher.system;
-using pellenix.publisher.system.pmi.inquiry;
 using pellenix.publisher.system.exitCodeCollection;
 
 namespace pellenix.publisher.core

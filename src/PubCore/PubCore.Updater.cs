@@ -12,7 +12,6 @@ using pellenix.licensing;
 using pellenix.import;
 
 using pellenix.publisher.system;
-using pellenix.publisher.system.pmi.inquiry;
 using pellenix.publisher.system.exitCodeCollection;
 
 namespace pellenix.publisher.core

@@ -11,7 +11,6 @@ using pellenix.licensing;
 using pellenix.import;
 
 using pellenix.publisher.system;
-using pellenix.publisher.system.pmi.inquiry;
 using pellenix.publisher.system.exitCodeCollection;
 
 namespace pellenix.publisher.core
@@ -55,8 +54,11 @@ namespace pellenix.publisher.core
         private static int Main(string[] args)
         {
             // Manage the error mode
-            ErrorModes oldMode = SetErrorMode(ErrorModes.SEM_NOGPFAULTERRORBOX);
-            SetErrorMode(oldMode | ErrorModes.SEM_NOGPFAULTERRORBOX | ErrorModes.SEM_NOOPENFILEERRORBOX);
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                ErrorModes oldMode = SetErrorMode(ErrorModes.SEM_NOGPFAULTERRORBOX);
+                SetErrorMode(oldMode | ErrorModes.SEM_NOGPFAULTERRORBOX | ErrorModes.SEM_NOOPENFILEERRORBOX);
+            }
 
             Assembly coreAssembly = Assembly.GetExecutingAssembly();
 

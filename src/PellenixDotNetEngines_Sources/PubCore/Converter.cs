@@ -9,6 +9,7 @@ using pellenix.system;
 using pellenix.licensing;
 using pellenix.import;
 using pellenix.publisher.system;
+using exitCodeCollection = pellenix.publisher.system.exitCodeCollection;
 
 using System.Runtime.InteropServices;
 
@@ -656,7 +657,7 @@ namespace pellenix.publisher.core
                     }
 
                     // Report error message
-                    SFError spError = (SFError)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("C1C428E2-11CE-4401-A288-1CDB3E68F9F7")));
+                    SFError spError = new SFError();
                     if (spError != null)
                     {
                         spError.Type = 3; // Pellenix Error Type 
@@ -753,8 +754,8 @@ namespace pellenix.publisher.core
                 {
                     m_log.Add("Initialize Converter...");
 
-                    spResult = (SFErrLib.SFResult)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("447EBD6A-AAB7-40B2-A2FF-B5A855ED59C5")));
-                    spAIAHost = (AIAHostLib.AIAHostComp)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("E63F62CB-C5FC-467D-9E73-7B0E20454135")));
+                    spResult = new SFErrLib.SFResult();
+                    spAIAHost = new AIAHostLib.AIAHostComp();
 
                     m_log.Add("Setting temp folder: " + workingFolderOriginal);
                     spAIAHost.TempFolder = workingFolderOriginal;
@@ -810,7 +811,8 @@ namespace pellenix.publisher.core
                     if (spAIAHost != null)
                     {
                         spAIAHost.Abort();
-                        Marshal.FinalReleaseComObject(spAIAHost);
+                        if (Marshal.IsComObject(spAIAHost))
+                            Marshal.FinalReleaseComObject(spAIAHost);
                     }
                     
                     // clean up - release API objects: global and current thread level
@@ -842,7 +844,7 @@ namespace pellenix.publisher.core
 
                 if (!boo)
                 {
-                    ISFError isfErr = spAIAHost.LastError;
+                    AIAHostLib.ISFError isfErr = spAIAHost.LastError;
                     string errMsg = string.Format("Fatal Error: Import failed - {0} - {1}", isfErr.Title, isfErr.Description);
                     
                     m_log.Add(errMsg);

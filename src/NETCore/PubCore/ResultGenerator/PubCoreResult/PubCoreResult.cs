@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Linq;
 using exCode = pellenix.publisher.system.exitCodeCollection.ExitCode;
 using errWarn = pellenix.publisher.system.exitCodeCollection.ErrorsAndWarnings;
+using exitCodeCollection = pellenix.publisher.system.exitCodeCollection;
 
 
 namespace pellenix.publisher.core
@@ -65,7 +66,7 @@ namespace pellenix.publisher.core
             }
 
             Exception ex = new Exception();
-            m_accessibility = FileAndDirectoryMaintenance.CheckFolderAccessRights(m_sPathXML, ref ex);
+            m_accessibility = FileAndDirectoryMaintenance.CheckFolderAccessRights(m_sPathXML, out ex);
 
             // initialize an XML object as result for worker
             InitializeResultXML(EventSource.PUBPROC);
@@ -408,7 +409,10 @@ namespace pellenix.publisher.core
         }
         #endregion // Methods
     }
+}
 
+namespace AIAHostLib
+{
     [Flags]
     public enum throwType : ulong
     {
