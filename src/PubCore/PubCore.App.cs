@@ -39,7 +39,7 @@ namespace pellenix.publisher.core
             ProcessStartInfo pi = new ProcessStartInfo
                                     {
                                         FileName               = m_localInstallExe,
-                                        UseShellExecute        = false,
+                                        UseShellExecute        = true,
                                         Verb                   = "runas",
                                         Arguments              = String.Format(m_impDescriptor.InstallParameters, 1, destFolder),
                                         WindowStyle            = ProcessWindowStyle.Normal
@@ -64,9 +64,11 @@ namespace pellenix.publisher.core
             if (process.ExitCode != 0)
             {
                 m_lastErrorMessage = String.Format("Installation failed - Error code: {0}", process.ExitCode);
+                process.Dispose();
                 return false;
             }
 
+            process.Dispose();
             return true;
         }
     }

@@ -165,13 +165,15 @@ namespace pellenix.publisher.core
                     try
                     {
                         //Create text file
-                        TextWriter tw = TextWriter.Synchronized(System.IO.File.AppendText(m_logPath));
-                        tw.Write(sb.ToString());
-                        tw.Close();
+                        using (TextWriter tw = TextWriter.Synchronized(System.IO.File.AppendText(m_logPath)))
+                        {
+                            tw.Write(sb.ToString());
+                        }
                         return true;
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        m_lastError = ex.Message;
                         Thread.Sleep(300);
                     }
                 }
@@ -261,13 +263,15 @@ namespace pellenix.publisher.core
                     try
                     {
                         //Create text file
-                        TextWriter tw = TextWriter.Synchronized(System.IO.File.AppendText(m_logPath));
-                        tw.Write(sb.ToString());
-                        tw.Close();
+                        using (TextWriter tw = TextWriter.Synchronized(System.IO.File.AppendText(m_logPath)))
+                        {
+                            tw.Write(sb.ToString());
+                        }
                         return true;
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        m_lastError = ex.Message;
                         Thread.Sleep(300);
                     }
                 }

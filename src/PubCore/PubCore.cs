@@ -73,6 +73,7 @@ namespace pellenix.publisher.core
             MemChecker memCheck = null;
             Converter conversion = null;
             ExitCode exitCode = new ExitCode();
+            ClientPipeSender pipe = null;
 
             if (args.Length < 1)
             {
@@ -88,7 +89,7 @@ namespace pellenix.publisher.core
             try
             {
                 // Create an Named Pipe
-                ClientPipeSender pipe = new ClientPipeSender(job.PipeOutName);
+                pipe = new ClientPipeSender(job.PipeOutName);
                 pipe.Send(CoreMessageType.CoreOutput, CoreMessageVerbs.NULL, String.Format("PubCore version {0} - Copyright by Pellenix inc.", ApplicationInfo.GetVersion(Assembly.GetExecutingAssembly())));
 
                 // Wipe out old log and start logging again
@@ -142,8 +143,6 @@ namespace pellenix.publisher.core
 
                     pipe.Send(CoreMessageType.CoreData, CoreMessageVerbs.NULL, res.XML.ToString(SaveOptions.DisableFormatting));
                 }
-
-                pipe.Close();
             }
             catch (Exception e)
             {
@@ -161,6 +160,9 @@ namespace pellenix.publisher.core
             }
             finally
             {
+                if (pipe != null)
+                    pipe.Close();
+
                 ExitCode resExit = res.SaveResultXML(job.Verbose, "utf-16");
                 exitCode = resExit.Success() ? exitCode : resExit;
             }
@@ -291,15 +293,15 @@ namespace pellenix.publisher.core
                     {
                         job.CurrentAction = action;
                         if (action.Execute(job) == false)
-                            res.AddEvent(PublishingResult.EventType.Warning, PublishingResult.EventSource.PostPublishing, ErrorsAndWarnings.NoError, action.LastErrorMessage, new String[0]);
+                            res.AddEvent(PublishingResult.EventType.Warning, PublishingResult.EventSource.PrePublishing, ErrorsAndWarnings.NoError, action.LastErrorMessage, new String[0]);
                         else
-                            res.AddEvent(PublishingResult.EventType.Notification, PublishingResult.EventSource.PostPublishing, ErrorsAndWarnings.NoError, 
+                            res.AddEvent(PublishingResult.EventType.Notification, PublishingResult.EventSource.PrePublishing, ErrorsAndWarnings.NoError, 
                                                                                               String.Format("action {0} executed as PrePublishing on {1} {2}", action.Name,
                                                                                               DateTime.Now.ToShortDateString(), DateTime.Now.ToShortTimeString()), new String[0]);
                     }
                     catch (Exception actionEx)
                     {
-                        res.AddEvent(PublishingResult.EventType.Warning, PublishingResult.EventSource.PostPublishing, ErrorsAndWarnings.NoError, actionEx.Message, new String[0]);
+                        res.AddEvent(PublishingResult.EventType.Warning, PublishingResult.EventSource.PrePublishing, ErrorsAndWarnings.NoError, actionEx.Message, new String[0]);
                     }
                 }
 

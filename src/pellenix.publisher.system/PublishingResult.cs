@@ -33,6 +33,7 @@ namespace pellenix.publisher.system
             PUBPROC,
             PUBRESULT,
             Publisher,
+            PrePublishing,
             PostPublishing,
             CoreLicense,
             MaxMemCheck,

@@ -10,6 +10,8 @@ namespace AIAHostLib
     public class AIAHostError : ISFError
     {
         public Int32 Code { get; set; }
+        public Int32 Type { get; set; }
+        public String ModuleName { get; set; }
         public String Title { get; set; }
         public String Description { get; set; }
     }

@@ -49,5 +49,20 @@ namespace PubCore.Tests
             Assert.StartsWith(expected, last.Element(PubCoreRun.Pc + "exitcode").Value + ": " + last.Element(PubCoreRun.Pc + "description").Value);
             Assert.Equal(operation != "DELETE" && destinationExists, File.Exists(files.Combine("out/model.3D")));
         }
+
+        [Fact]
+        public void AutoDeployWithoutAnOutputPipeReportsThatNoImporterReadsTheSource()
+        {
+            PubCoreRun files = new PubCoreRun();
+            files.Write("part.xyz", "solid model");
+            String jobFile = files.WriteJob();
+            File.WriteAllText(jobFile, File.ReadAllText(jobFile).Replace(files.Combine("model.3D") + "</source>", files.Combine("part.xyz") + "</source>"));
+            PubCoreJob job = new PubCoreJob(new[] { "-job", jobFile, "-res", files.Combine("result.xml") });
+            PubCoreResult res = new PubCoreResult(job, new LogWriter(job.LogSupport, job.LogPath));
+
+            Assert.True(job.AutoDeployEnabled);
+            Assert.False(new Converter(job, res).Run(new License("PubCore", true)));
+            Assert.Equal("ENG_DEFAULT_IMPORTER_NOT_FOUND", res.XML.Root.Element(PubCoreRun.Pc + "events").Elements().Last().Element(PubCoreRun.Pc + "exitcode").Value);
+        }
     }
 }

@@ -1,5 +1,8 @@
 using System;
+using System.IO;
+using System.IO.Pipes;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 using pellenix.publisher.core;
@@ -65,6 +68,43 @@ namespace PubCore.Tests
             Assert.Equal(CoreMessageVerbs.Text, new CoreMessage(line).Verb);
             Assert.Equal(CoreMessageVerbs.NULL, new CoreMessage(String.Empty).Verb);
             Assert.Equal(CoreMessageVerbs.NULL, new CoreMessage("not a message").Verb);
+        }
+
+        [Fact]
+        public void PipeReaderReadsEachMessageOfTheCallingProgram()
+        {
+            String pipeName = "pubcoretest" + Guid.NewGuid().ToString("N");
+            using (NamedPipeServerStream server = new NamedPipeServerStream(pipeName, PipeDirection.Out))
+            {
+                Task connected = Task.Run(() => server.WaitForConnection());
+                ClientPipeReader reader = new ClientPipeReader(pipeName);
+                Assert.True(reader.Connect(5000));
+                connected.Wait();
+                StreamWriter writer = new StreamWriter(server);
+                writer.WriteLine(new CoreMessage(CoreMessageType.Question, -1, CoreMessageVerbs.ResultPositive, "install"));
+                writer.WriteLine(new CoreMessage(CoreMessageType.Question, -1, CoreMessageVerbs.Done, "done"));
+                writer.Flush();
+
+                Assert.Equal(CoreMessageVerbs.ResultPositive, reader.Read().Verb);
+                Assert.Equal(CoreMessageVerbs.Done, reader.Read().Verb);
+                reader.Close();
+            }
+        }
+
+        [Fact]
+        public void JobWithoutDestinationIsWarnedOfAndAResultThatCannotBeSavedGivesItsCode()
+        {
+            PubCoreRun files = new PubCoreRun();
+            files.Write("model.3D", "solid model");
+            String notAFolder = files.Write("plain.txt", "not a folder");
+            PubCoreJob job = new PubCoreJob(new[] { "-source", files.Combine("model.3D"), "-res", Path.Combine(notAFolder, "result.xml") });
+
+            PubCoreResult res = new PubCoreResult(job, new LogWriter(job.LogSupport, job.LogPath));
+
+            String[] codes = res.XML.Root.Element(PubCoreRun.Pc + "events").Elements().Select(e => e.Element(PubCoreRun.Pc + "exitcode").Value).ToArray();
+            Assert.Contains("JOB__NO_OUTPUT", codes);
+            Assert.DoesNotContain("JOB__INPUTFILE_NOT_FOUND", codes);
+            Assert.Equal((Int32)ErrorsAndWarnings.SAVING_OUTPUTFILES_DENIED, res.SaveResultXML(false).ToInt32());
         }
 
         [Theory]

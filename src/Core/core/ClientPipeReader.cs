@@ -9,6 +9,7 @@ namespace pellenix.publisher.core
     public class ClientPipeReader
     {
         protected NamedPipeClientStream m_pipeReader;
+        protected StreamReader m_reader;
         protected bool m_isValid;
         protected string m_pipeName = string.Empty;
         public bool IsConnected { get { return m_pipeReader == null ? false : m_pipeReader.IsConnected; } }
@@ -36,6 +37,7 @@ namespace pellenix.publisher.core
 
                 // Connect to the pipe or wait until the pipe is available.
                 m_pipeReader.Connect(timeOut);
+                m_reader = new StreamReader(m_pipeReader);
 
                 m_isValid = true;
                 return true;
@@ -52,6 +54,11 @@ namespace pellenix.publisher.core
             m_isValid = false;
             try
             {
+                if (m_reader != null)
+                {
+                    m_reader.Dispose();
+                    m_reader = null;
+                }
                 if (m_pipeReader != null)
                 {
                     m_pipeReader.Close();
@@ -73,16 +80,13 @@ namespace pellenix.publisher.core
                 return new CoreMessage(result);
             }
 
-            using (StreamReader reader = new StreamReader(m_pipeReader))
+            try
             {
-                try
-                {
-                    result = reader.ReadLine();
-                }
-                catch (Exception ex)
-                {
-                    ListErrorMessages.Add(ex.Message);
-                }
+                result = m_reader.ReadLine();
+            }
+            catch (Exception ex)
+            {
+                ListErrorMessages.Add(ex.Message);
             }
 
             CoreMessage cmdFromUI = new CoreMessage(result);

@@ -74,7 +74,7 @@ namespace pellenix.publisher.core
                 CoreMessage cmdToUI = new CoreMessage(type, -1, verbs, data);
                 m_pipeOutStream.WriteLine(cmdToUI.ToString());
                 m_pipeOutStream.Flush();
-                return m_msgCounter;
+                return ++m_msgCounter;
             }
             catch (Exception ex)
             {

@@ -35,6 +35,7 @@ namespace pellenix.publisher.core
         public void Dispose()
         {
             DisposeDownload();
+            m_downloadComplete.Close();
         }
 
         public void TerminateDownload()
@@ -72,7 +73,7 @@ namespace pellenix.publisher.core
                     m_webClient.CancelAsync();
                 }
                 m_webClient.DownloadProgressChanged -= new DownloadProgressChangedEventHandler(DownloadProgressChanged);
-                m_webClient.DownloadStringCompleted -= new DownloadStringCompletedEventHandler(DownloadComplete);
+                m_webClient.DownloadFileCompleted -= new AsyncCompletedEventHandler(DownloadComplete);
                 m_webClient.Dispose();
             }
         }
@@ -106,6 +107,7 @@ namespace pellenix.publisher.core
                 if (e.Cancelled)
                 {
                     m_success = false;
+                    return;
                 }
                 if (e.Error != null)
                 {

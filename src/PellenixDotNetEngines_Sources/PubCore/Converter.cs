@@ -80,6 +80,10 @@ namespace pellenix.publisher.core
                 {
                     m_outPipe = outPipe;
                 }
+                else
+                {
+                    m_outPipe = new ClientPipeSender(string.Empty);
+                }
 
                 m_converterStartsEvent  = new System.Threading.AutoResetEvent(false);
                 m_converterFinishEvent  = new System.Threading.AutoResetEvent(false);
@@ -120,7 +124,7 @@ namespace pellenix.publisher.core
             {
                 bool sourceFileReady = false;
 
-                while (!sourceFileReady)
+                while (!sourceFileReady && (DateTime.Now - File.GetLastWriteTime(m_job.Source)).TotalSeconds < 5)
                 {
                     try
                     {
@@ -304,6 +308,7 @@ namespace pellenix.publisher.core
                             string msg = string.Format("Destination file already exists - {0}", m_job.Destination);
                             if (m_job.Verbose) Console.Out.WriteLine(msg);
                             m_publishingResult.AddEvent(PublishingResult.EventType.Error, PublishingResult.EventSource.Publisher, exitCodeCollection.ErrorsAndWarnings.ENG_OUTPUT_ALREADY_EXISTS, msg);
+                            inPipe.Close();
                             return false;
                         }
                         break;
@@ -318,6 +323,7 @@ namespace pellenix.publisher.core
                                 string msg = string.Format("Could not delete destination file: {0}", ex.Message);
                                 if (m_job.Verbose) Console.Out.WriteLine(msg);
                                 m_publishingResult.AddEvent(PublishingResult.EventType.Error, PublishingResult.EventSource.Publisher, exitCodeCollection.ErrorsAndWarnings.ENG_CANT_DELETE_OUTPUT, msg);
+                                inPipe.Close();
                                 return false;
                             }
                         }
@@ -327,6 +333,7 @@ namespace pellenix.publisher.core
                             string msg = string.Format("Adding to an existing .3D is not available - {0}", m_job.Destination);
                             if (m_job.Verbose) Console.Out.WriteLine(msg);
                             m_publishingResult.AddEvent(PublishingResult.EventType.Error, PublishingResult.EventSource.Publisher, exitCodeCollection.ErrorsAndWarnings.ENG_OUTPUT_ALREADY_EXISTS, msg);
+                            inPipe.Close();
                             return false;
                         }
                         break;
@@ -339,6 +346,7 @@ namespace pellenix.publisher.core
                 if (m_job.Verbose) Console.Out.WriteLine(msg);
                 m_publishingResult.AddEvent(PublishingResult.EventType.Error, PublishingResult.EventSource.Publisher, exitCodeCollection.ErrorsAndWarnings.ENG_IMPORTFILE_NOT_FOUND, msg);
                 
+                inPipe.Close();
                 return false;
             }
             else
@@ -380,6 +388,7 @@ namespace pellenix.publisher.core
 
                 if (m_job.Verbose) Console.Error.WriteLine(errorMsg);
                 m_publishingResult.AddEvent(PublishingResult.EventType.Error, PublishingResult.EventSource.Publisher, exitCodeCollection.ErrorsAndWarnings.ENG_DEFAULT_IMPORTER_NOT_FOUND, errorMsg);                
+                inPipe.Close();
                 return false;
             }
             else
@@ -407,6 +416,7 @@ namespace pellenix.publisher.core
                         string error = string.Format("Error: Importer {0} is available but is not allowed to work with PubCore. Perhaps, the importer is not licensed.", reqImporterName);
                         if (m_job.Verbose) Console.Error.WriteLine(error);
                         m_publishingResult.AddEvent(PublishingResult.EventType.Error, PublishingResult.EventSource.Publisher, exitCodeCollection.ErrorsAndWarnings.ENG_DEFAULT_IMPORTER_NOT_FOUND, error);
+                        inPipe.Close();
                         return false;
                     }
 
@@ -423,6 +433,7 @@ namespace pellenix.publisher.core
 
                             if (m_job.Verbose) Console.Error.WriteLine(error);
                             m_publishingResult.AddEvent(PublishingResult.EventType.Error, PublishingResult.EventSource.Publisher, exitCodeCollection.ErrorsAndWarnings.ENG_DEFAULT_IMPORTER_NOT_FOUND, error);
+                            inPipe.Close();
                             return false;
                         }
                     }
@@ -437,6 +448,7 @@ namespace pellenix.publisher.core
                         string error = string.Format("Error: Importer {0} is available but is not allowed to work with PubCore. Perhaps, the importer is not licensed.", reqImporterName);
                         if (m_job.Verbose) Console.Error.WriteLine(error);
                         m_publishingResult.AddEvent(PublishingResult.EventType.Error, PublishingResult.EventSource.Publisher, exitCodeCollection.ErrorsAndWarnings.ENG_DEFAULT_IMPORTER_NOT_FOUND, error);
+                        inPipe.Close();
                         return false;
                     }
 
@@ -449,6 +461,7 @@ namespace pellenix.publisher.core
                     string error = string.Format("Error: Importer {0} is available but its maintenance date has expired. A new license is required to use this component.", reqImporterName);
                     if (m_job.Verbose) Console.Error.WriteLine(error);
                     m_publishingResult.AddEvent(PublishingResult.EventType.Error, PublishingResult.EventSource.Publisher, exitCodeCollection.ErrorsAndWarnings.ENG_DEFAULT_IMPORTER_NOT_FOUND, error);
+                    inPipe.Close();
                     return false;
                 }
 
@@ -845,7 +858,7 @@ namespace pellenix.publisher.core
                 if (!boo)
                 {
                     AIAHostLib.ISFError isfErr = spAIAHost.LastError;
-                    string errMsg = string.Format("Fatal Error: Import failed - {0} - {1}", isfErr.Title, isfErr.Description);
+                    string errMsg = isfErr == null ? "Fatal Error: Import failed" : string.Format("Fatal Error: Import failed - {0} - {1}", isfErr.Title, isfErr.Description);
                     
                     m_log.Add(errMsg);
                     ThrowAIAHostError(AIAHostLib.throwType.E_PUBCORE_IMPORT_ERROR, errMsg);

@@ -58,7 +58,7 @@ namespace pellenix.publisher.core
             m_sPathXML = m_job.Result;
 
             // validate resources
-            if (m_job != null && !string.IsNullOrEmpty(m_job.Source) && !string.IsNullOrEmpty(m_job.Destination))
+            if (m_job != null && !string.IsNullOrEmpty(m_job.Source))
             {
                 m_sourceFile = m_job.Source;
                 m_destinationFile = m_job.Destination;
@@ -217,7 +217,7 @@ namespace pellenix.publisher.core
                         if (newLine[0] == '(')
                             newLine = newLine.Remove(0,1);
 
-                        if (newLine[newLine.Length - 1] == ')')
+                        if (newLine.Length > 0 && newLine[newLine.Length - 1] == ')')
                             newLine = newLine.Remove(newLine.Length - 1, 1); 
 
                         titles.Add(newLine);
@@ -372,6 +372,11 @@ namespace pellenix.publisher.core
                     m_log.Add("Exception happens on store Results to XML file ... " + Environment.NewLine + ex.Message);
                     exitCode.SetCode(errWarn.SAVING_OUTPUTFILES_DENIED);
                 }
+            }
+            else if (!String.IsNullOrEmpty(m_sPathXML))
+            {
+                m_log.Add("Results could not be stored, the XML file is not accessible ... " + Environment.NewLine + m_sPathXML);
+                exitCode.SetCode(errWarn.SAVING_OUTPUTFILES_DENIED);
             }
 
             return exitCode;

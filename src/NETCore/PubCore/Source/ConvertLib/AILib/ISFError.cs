@@ -19,6 +19,18 @@ namespace AIAHostLib
         int Code { [DispId(1)] get; [DispId(1)] [param: In] set; }
 
         /// <summary>
+        /// Type
+        /// </summary>
+        /// <value> sgstBase = 0, sgstWarning = 1 or sgstError = 2. </value>
+        int Type { [DispId(2)] get; [DispId(2)] [param: In] set; }
+
+        /// <summary>
+        /// ModuleName
+        /// </summary>
+        /// <value> faulting module. </value>
+        string ModuleName { [DispId(3)] [return: MarshalAs(UnmanagedType.BStr)] get; [DispId(3)] [param: MarshalAs(UnmanagedType.BStr), In] set; }
+
+        /// <summary>
         /// Title
         /// </summary>
         /// <value> error summary.</value>

@@ -126,13 +126,13 @@ namespace pellenix.publisher.core
                     case "-source":
                         {
                             argIdx++;
-                            m_sourcePath = args[argIdx++];
+                            m_sourcePath = ReadParameterValue(args, argIdx++, m_sourcePath);
                         }
                         break;
                     case "-dest":
                         {
                             argIdx++;
-                            m_destPath = args[argIdx++];
+                            m_destPath = ReadParameterValue(args, argIdx++, m_destPath);
                         }
                         break;
                     case "-timelimit":
@@ -143,8 +143,9 @@ namespace pellenix.publisher.core
                                 String maxtime = args[argIdx++];
                                 m_maxTime = TimeSpan.FromSeconds(double.Parse(maxtime));
                             }
-                            catch
+                            catch (Exception ex)
                             {
+                                AddResEvent(PublishingResult.EventType.WARNING, PublishingResult.ErrorsAndWarnings.E_INVALID_ARGS, string.Format("The time limit could not be read and is ignored. {0}", ex.Message));
                             }
                         }
                         break;
@@ -156,8 +157,9 @@ namespace pellenix.publisher.core
                                 String maxMem = args[argIdx++];
                                 m_maxMem = Int32.Parse(maxMem);
                             }
-                            catch
+                            catch (Exception ex)
                             {
+                                AddResEvent(PublishingResult.EventType.WARNING, PublishingResult.ErrorsAndWarnings.E_INVALID_ARGS, string.Format("The memory limit could not be read and is ignored. {0}", ex.Message));
                             }
                         }
                         break;
@@ -170,19 +172,19 @@ namespace pellenix.publisher.core
                     case "-impinfo":
                         {
                             argIdx++;
-                            m_importersInfoFilename = args[argIdx++];
+                            m_importersInfoFilename = ReadParameterValue(args, argIdx++, m_importersInfoFilename);
                         }
                         break;
                     case "-pipein":
                         {
                             argIdx++;
-                            m_pipeNameIn = args[argIdx++];
+                            m_pipeNameIn = ReadParameterValue(args, argIdx++, m_pipeNameIn);
                         }
                         break;
                     case "-pipeout":
                         {
                             argIdx++;
-                            m_pipeNameOut = args[argIdx++];
+                            m_pipeNameOut = ReadParameterValue(args, argIdx++, m_pipeNameOut);
                         }
                         break;
                     case "-noautodeploy":
@@ -195,7 +197,7 @@ namespace pellenix.publisher.core
                         {
                             Guid appId = Guid.Empty;
                             argIdx++;
-                            if (Guid.TryParse(args[argIdx++], out appId))
+                            if (Guid.TryParse(ReadParameterValue(args, argIdx++, null), out appId))
                             {
                                 m_clientCredentials.AppID = appId;
                             }
@@ -204,14 +206,14 @@ namespace pellenix.publisher.core
                     case "-signature":
                         {
                             argIdx++;
-                            m_clientCredentials.Signature = args[argIdx++];
+                            m_clientCredentials.Signature = ReadParameterValue(args, argIdx++, m_clientCredentials.Signature);
                         }
                         break;
                     case "-timestamp":
                         {
                             long ts = -1;
                             argIdx++;
-                            if (long.TryParse(args[argIdx++], out ts))
+                            if (long.TryParse(ReadParameterValue(args, argIdx++, null), out ts))
                             {
                                 m_clientCredentials.Timestamp = ts;
                             }
@@ -249,7 +251,7 @@ namespace pellenix.publisher.core
                         {
                             argIdx++;
                             ResultCulture culture;
-                            if (Enum.TryParse<ResultCulture>(args[argIdx++], out culture))
+                            if (Enum.TryParse<ResultCulture>(ReadParameterValue(args, argIdx++, null), out culture))
                             {
                                 m_resultCulture = culture;
                             }
@@ -258,27 +260,27 @@ namespace pellenix.publisher.core
                     case "-license":
                         {
                             argIdx++;
-                            m_customLicenseName = args[argIdx++];
+                            m_customLicenseName = ReadParameterValue(args, argIdx++, m_customLicenseName);
                         }
                         break;
                     case "-app":
                         {
                             //Reset the context paramaters
                             argIdx++;
-                            m_contextApplicationName = args[argIdx++];
+                            m_contextApplicationName = ReadParameterValue(args, argIdx++, m_contextApplicationName);
                             m_isContextOverridden = true;
                         }
                         break;
                     case "-appversion":
                         {
                             argIdx++;
-                            m_contextApplicationVersion = args[argIdx++];
+                            m_contextApplicationVersion = ReadParameterValue(args, argIdx++, m_contextApplicationVersion);
                         }
                         break;
                     case "-approle":
                         {
                             argIdx++;
-                            m_role = args[argIdx++];
+                            m_role = ReadParameterValue(args, argIdx++, m_role);
                         }
                         break;
                     default:
@@ -340,7 +342,16 @@ namespace pellenix.publisher.core
                                                             );
             if (File.Exists(m_hostApplicationConfigFilename))
             {
-                XDocument config = XDocument.Load(m_hostApplicationConfigFilename);
+                XDocument config;
+                try
+                {
+                    config = XDocument.Load(m_hostApplicationConfigFilename);
+                }
+                catch (Exception ex)
+                {
+                    AddResEvent(PublishingResult.EventType.ERROR, PublishingResult.ErrorsAndWarnings.E_NO_ERROR, string.Format("Could not read the context application settings {0}. {1}", m_hostApplicationConfigFilename, ex.Message));
+                    return;
+                }
                 XElement appElement = config.Element(m_contextApplicationName + m_contextApplicationVersion);
                 {
                     if (appElement != null)
@@ -352,12 +363,20 @@ namespace pellenix.publisher.core
                             XElement autoUpgradeElement = pubCoreElement.Element("CheckForUpdates");
                             if (autoUpgradeElement != null)
                             {
-                                int.TryParse(autoUpgradeElement.Value, out m_availableImporterUpdateInterval);
+                                int updateInterval;
+                                if (int.TryParse(autoUpgradeElement.Value, out updateInterval))
+                                {
+                                    m_availableImporterUpdateInterval = updateInterval;
+                                }
                             }
                             XElement autoDeployElement = pubCoreElement.Element("EnableAutoDeploy");
                             if (autoDeployElement != null)
                             {
-                                bool.TryParse(autoDeployElement.Value, out m_autoDeploy);
+                                bool autoDeploy;
+                                if (bool.TryParse(autoDeployElement.Value, out autoDeploy))
+                                {
+                                    m_autoDeploy = m_autoDeploy && autoDeploy;
+                                }
                             }
                         }
                     }
@@ -416,6 +435,7 @@ namespace pellenix.publisher.core
                 {
                     Console.Out.WriteLine("done.");
                 }
+                return;
             }
             try
             {
@@ -867,6 +887,11 @@ namespace pellenix.publisher.core
                 idx--;
             }
             return idx + 1;
+        }
+
+        protected String ReadParameterValue(String[] args, Int32 idx, String defaultValue)
+        {
+            return idx < args.Length ? args[idx] : defaultValue;
         }
 
         protected Int32 ReadJobParameter(String[] args, Int32 argIdx)
