@@ -1,6 +1,5 @@
 using System;
 using System.Net.Cache;
-using System.Windows.Forms;
 using System.Diagnostics;
 
 using pellenix.system;

@@ -3,7 +3,6 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using System.Reflection;
-using System.Windows.Forms;
 
 using pellenix.system;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Threading;
-using System.Windows.Forms;
 using pellenix.publisher.system;
 using pellenix.publisher.system.exitCodeCollection;
 

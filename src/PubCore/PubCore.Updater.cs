@@ -3,7 +3,6 @@ using System.IO;
 using System.Net.Cache;
 using System.Xml;
 using System.Xml.Linq;
-using System.Windows.Forms;
 using System.Threading;
 using System.Linq;
 
