@@ -72,7 +72,7 @@ namespace pellenix.publisher.core
         {
             if (job == null || res == null)
             {
-                m_lastErrorMessage = string.Format("Converter Initialization failed.");
+                m_lastErrorMessage = "Converter Initialization failed.";
             }
             else
             {
@@ -311,7 +311,6 @@ namespace pellenix.publisher.core
                             inPipe.Close();
                             return false;
                         }
-                        break;
                     case PublishingJob.PublishingOperation.DELETE:
                         {
                             try
@@ -336,7 +335,6 @@ namespace pellenix.publisher.core
                             inPipe.Close();
                             return false;
                         }
-                        break;
                 }
             }
 
@@ -367,15 +365,12 @@ namespace pellenix.publisher.core
 
             if (reqImporter == Guid.Empty && m_job.AutoDeployEnabled)
             {
-                if (reqImporter == Guid.Empty)
-                {                    
-                    AutodeployImporter(mng, inPipe, m_job.EnabledImporters, out reqImporterId, out reqImporterName, out reqImporterBuild, out reqImporter);                    
-                }
+                AutodeployImporter(mng, inPipe, m_job.EnabledImporters, out reqImporterId, out reqImporterName, out reqImporterBuild, out reqImporter);
             }
             
             if (reqImporter == Guid.Empty)
             {
-                string errorMsg = string.Format("Error: Importer is not available");
+                string errorMsg = "Error: Importer is not available";
 
                 if (mng.ErrorMessages.Count > 0)
                 {
@@ -397,7 +392,7 @@ namespace pellenix.publisher.core
                 // check errors
                 if (mng.ErrorMessages.Count > 0)
                 {
-                    string warningMsg = string.Format("Warning: Importer is available, but has the following issues:");
+                    string warningMsg = "Warning: Importer is available, but has the following issues:";
                     foreach(string err in mng.ErrorMessages)
                     {
                         warningMsg += string.Format("\r\n\t{0}", err);
@@ -472,7 +467,6 @@ namespace pellenix.publisher.core
 
                 // set importer's options
                 m_convThread.AddPublishingOptions(mng.GetDefaultOptions(reqImporter));
-                Dictionary<string, string> options = m_job.PublishingOptions;
 
                 // override setting with user values
                 m_convThread.AddPublishingOptions(m_job.PublishingOptions);
@@ -495,7 +489,7 @@ namespace pellenix.publisher.core
                                                     string.Format("pubcore_{0}", Path.GetFileNameWithoutExtension(tempFile)));
                 Directory.CreateDirectory(workingFolder);
 
-                string workingFolderAnchor = string.Format("{0}.needDelete", workingFolder); ;
+                string workingFolderAnchor = string.Format("{0}.needDelete", workingFolder);
 
                 CleaningUp cleanup = new CleaningUp(workingFolder, m_CENTROWorkingFolder);
 
@@ -512,11 +506,11 @@ namespace pellenix.publisher.core
                         if (!rc)
                         {
                             // Working thread aborted by timeout
-                            const string LimitResultAbortByTimeout1 = "Conversion process has been aborted by time out job limit";
-                            string LimitResultAbortByTimeout2 = string.Format("<limit>{0}</limit>", m_job.TimeLimit.TotalSeconds.ToString(m_publishingResult.Culture.NumberFormat));
+                            const string timeoutMessage = "Conversion process has been aborted by time out job limit";
+                            string timeoutLimit = string.Format("<limit>{0}</limit>", m_job.TimeLimit.TotalSeconds.ToString(m_publishingResult.Culture.NumberFormat));
 
                             m_publishingResult.AddEvent(PublishingResult.EventType.Warning, PublishingResult.EventSource.Limits, 
-                                                        exitCodeCollection.ErrorsAndWarnings.ENG_TIME_LIMIT_EXCEEDED, LimitResultAbortByTimeout1, LimitResultAbortByTimeout2);
+                                                        exitCodeCollection.ErrorsAndWarnings.ENG_TIME_LIMIT_EXCEEDED, timeoutMessage, timeoutLimit);
 
                             m_timeoutEvent.Set();
                             m_convThreadHandle.Join(); // wait for abort thread action
@@ -537,9 +531,7 @@ namespace pellenix.publisher.core
                 }
 
 
-                string cleanResult = string.Empty;
-
-                cleanResult = cleanup.DeleteWorkingFolders(workingFolder, (m_job.DestinationType != PublishingJob.PublishingType.PACKAGE && Directory.Exists(workingFolder)));
+                string cleanResult = cleanup.DeleteWorkingFolders(workingFolder, (m_job.DestinationType != PublishingJob.PublishingType.PACKAGE && Directory.Exists(workingFolder)));
                 if (!string.IsNullOrEmpty(cleanResult))
                 {
                     m_publishingResult.AddEvent(PublishingResult.EventType.Warning, PublishingResult.EventSource.Publisher,
@@ -710,7 +702,7 @@ namespace pellenix.publisher.core
 
                 // root output directory check
                 bool isOk = false;
-                Exception error = new Exception();
+                Exception error;
                 if (!(isOk = FileAndDirectoryMaintenance.CheckFolderAccessRights(m_job.Destination, out error)))
                 {
                     m_log.Add(string.Format("Fatal Error: Could not create destination folder{0}{1}{0}Exception : {2}",
@@ -845,17 +837,17 @@ namespace pellenix.publisher.core
                 m_log.Add("Importing ...");
                 m_log.Add(m_job.Source);
 
-                bool boo = false;
+                bool success = false;
                 if (m_importerClsid == s_impTdgClsid)
                 {
-                    boo = spAIAHost.Import(m_job.Source);
+                    success = spAIAHost.Import(m_job.Source);
                 }
                 else
                 {
-                    boo = spAIAHost.ImportNativeByImporter(m_job.Source, m_importerClsid.ToString("B"));
+                    success = spAIAHost.ImportNativeByImporter(m_job.Source, m_importerClsid.ToString("B"));
                 }
 
-                if (!boo)
+                if (!success)
                 {
                     AIAHostLib.ISFError isfErr = spAIAHost.LastError;
                     string errMsg = isfErr == null ? "Fatal Error: Import failed" : string.Format("Fatal Error: Import failed - {0} - {1}", isfErr.Title, isfErr.Description);
@@ -865,8 +857,8 @@ namespace pellenix.publisher.core
                 }
 
                 m_log.Add("Saving .3D file...");
-                boo = spAIAHost.Save();
-                if (!boo)
+                success = spAIAHost.Save();
+                if (!success)
                 {
                     string errMsg = "FAIL: spAIAHost.Save";
                     m_log.Add(errMsg);
@@ -895,16 +887,16 @@ namespace pellenix.publisher.core
             private void PrepareForImport(string workingFolderOriginal, out string workingFolder)
             {
                 workingFolder = workingFolderOriginal;
-                bool boo = false;
+                bool success = false;
                 switch (m_job.DestinationType)
                 {
                     case PublishingJob.PublishingType.OUT_3D:
-                        boo = false;
+                        success = false;
                         if (File.Exists(m_job.Destination))
                         {
                             m_log.Add("spAIAHost.Open:" + m_job.Destination);
-                            boo = spAIAHost.Open(m_job.Destination);
-                            if (!boo)
+                            success = spAIAHost.Open(m_job.Destination);
+                            if (!success)
                             {
                                 string errMsg = "FAIL: spAIAHost.Open";
                                 m_log.Add(errMsg);
@@ -916,8 +908,8 @@ namespace pellenix.publisher.core
                         else
                         {
                             m_log.Add("spAIAHost.Create: " + m_job.Destination);
-                            boo = spAIAHost.Create(m_job.Destination);
-                            if (!boo)
+                            success = spAIAHost.Create(m_job.Destination);
+                            if (!success)
                             {
                                 string errMsg = "FAIL: spAIAHost.Create";
                                 m_log.Add(errMsg);
@@ -939,8 +931,8 @@ namespace pellenix.publisher.core
                         workingFolder = m_job.Destination;
                         spAIAHost.TempFolder = workingFolder;
                         m_log.Add("spAIAHost.Create: " + m_job.Destination);
-                        boo = spAIAHost.Create(m_job.Destination);
-                        if (!boo)
+                        success = spAIAHost.Create(m_job.Destination);
+                        if (!success)
                         {
                             string errMsg = "FAIL: spAIAHost.Create";
                             m_log.Add(errMsg);
