@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using exCode = pellenix.publisher.system.exitCodeCollection.ExitCode;
 using errWarn = pellenix.publisher.system.exitCodeCollection.ErrorsAndWarnings;
-using exitCodeCollection = pellenix.publisher.system.exitCodeCollection;
 
 
 namespace pellenix.publisher.core
@@ -65,7 +64,7 @@ namespace pellenix.publisher.core
                 m_bResult = System.IO.File.Exists(m_job.Source);
             }
 
-            Exception ex = new Exception();
+            Exception ex;
             m_accessibility = FileAndDirectoryMaintenance.CheckFolderAccessRights(m_sPathXML, out ex);
 
             // initialize an XML object as result for worker
@@ -127,7 +126,7 @@ namespace pellenix.publisher.core
             ConversionStop();
 
             // Result
-            bool match = spResult == null ? false : (spResult.Errors == null || !(spResult.Errors.Count > 0)) && spResult != null;
+            bool match = spResult != null && (spResult.Errors == null || spResult.Errors.Count == 0);
             string text = null;
 
             // Error Node Result is not necessarily error node
@@ -137,7 +136,7 @@ namespace pellenix.publisher.core
             if (exConverting != null)
             {
                 match = false;
-                text = String.Format("The Conversion process has been terminated with Exception");
+                text = "The Conversion process has been terminated with Exception";
 
                 string strExceptionMessage = exConverting.Message.Trim();
                 strExceptionMessage = strExceptionMessage.Replace("\r\n", " "); // remove multiline into one line
@@ -169,12 +168,12 @@ namespace pellenix.publisher.core
             else if (match) // there are no error
             {
                 // state
-                text = String.Format("The Conversion process has been finished successfully");
+                text = "The Conversion process has been finished successfully";
             }
             else // there are some errors 
             {
                 // state
-                text = String.Format("The Conversion process has been failed with some reason, please check details below");               
+                text = "The Conversion process has been failed with some reason, please check details below";               
             }
 
             SetResult(EventSource.PUBRESULT, match, new XElement(m_pc + "desc", text), eErrorNode);
@@ -267,11 +266,8 @@ namespace pellenix.publisher.core
         /// </summary>
         public exCode Report(bool outStdOut, string encoding = "utf-16")
         {
-            exCode exitCode = new exCode();
-
             // generate program exit code – based on internal results XML
-            exCode gnExitCode = GeneratePubExitCode();
-            exitCode = gnExitCode;
+            exCode exitCode = GeneratePubExitCode();
 
             // finalization of results + conversion into external format (based on internal results XML) 
             exCode fnExitCode = FinalizeResultAndRefactorXML();
@@ -302,16 +298,16 @@ namespace pellenix.publisher.core
                     IEnumerable<XElement> innerevents = eventsElement.Elements();
 
                     // Loop through the events identified above and identify what has happened in the conversion
-                    foreach (XElement eventELement in innerevents)
+                    foreach (XElement eventElement in innerevents)
                     {
-                        XElement eventforExitCode = eventELement.Element(m_pc + "exitcode");
+                        XElement eventforExitCode = eventElement.Element(m_pc + "exitcode");
 
                         if (eventforExitCode != null)
                         {
 
                             try
                             {
-                                exitCodeCollection.ErrorsAndWarnings exitCodeValue = (exitCodeCollection.ErrorsAndWarnings)Enum.Parse(typeof(exitCodeCollection.ErrorsAndWarnings), eventforExitCode.Value);
+                                errWarn exitCodeValue = (errWarn)Enum.Parse(typeof(errWarn), eventforExitCode.Value);
                                 // compare with bigger
                                 exitCode.SetCode(exitCodeValue);
                             }
