@@ -615,7 +615,7 @@ namespace pellenix.publisher.core
                 {
                     if (m_pipeOut != null)
                     {
-                        m_pipeOut.Send(CoreMessageType.Progress, CoreMessageVerbs.Done, string.Format("Downloading complete."));
+                        m_pipeOut.Send(CoreMessageType.Progress, CoreMessageVerbs.Done, "Downloading complete.");
                     }
                     break; // No Need to do any more retry, the file is downloaded.
                 }
@@ -632,15 +632,15 @@ namespace pellenix.publisher.core
                 }
                 if (m_pipeOut != null)
                 {
-                    m_pipeOut.Send(CoreMessageType.Progress, CoreMessageVerbs.Done, string.Format("Downloading incomplete. Trying again ... "));
+                    m_pipeOut.Send(CoreMessageType.Progress, CoreMessageVerbs.Done, "Downloading incomplete. Trying again ... ");
                 }
             }
             while (attempt < DownloadRetry);
 
             //Recopy default installed information file 
-            FileInfo azFile = new FileInfo(m_availableImporterFile);
-            azFile.Refresh();
-            if (!File.Exists(m_availableImporterFile) || azFile.Length == 0)
+            FileInfo availableImportersInfo = new FileInfo(m_availableImporterFile);
+            availableImportersInfo.Refresh();
+            if (!File.Exists(m_availableImporterFile) || availableImportersInfo.Length == 0)
             {
                 try
                 {
@@ -752,7 +752,7 @@ namespace pellenix.publisher.core
         private bool CheckPaths()
         {
             bool success = true;
-            Exception ex = new Exception();
+            Exception ex;
             string exceptionMessage = string.Empty;
             //test result path is supplied
             if (m_isValid && string.IsNullOrEmpty(m_resultPath))
@@ -825,7 +825,7 @@ namespace pellenix.publisher.core
         {
             if (m_pipeOut != null)
             {
-                m_pipeOut.Send(CoreMessageType.Progress, CoreMessageVerbs.Done, string.Format("Begin importing ..."));
+                m_pipeOut.Send(CoreMessageType.Progress, CoreMessageVerbs.Done, "Begin importing ...");
             }
 
             XDocument jobDoc = null;
