@@ -192,7 +192,7 @@ namespace pellenix.publisher.core
 
         private static void ExecutePostPublishingActions(PubCoreJob job, PubCoreResult res)
         {
-            CultureInfo invariantCulture = new System.Globalization.CultureInfo("en-US", false);
+            CultureInfo englishUSCulture = new System.Globalization.CultureInfo("en-US", false);
             ActionEMail emailer = null;
             PublishingResult currentResult = new PublishingResult(res);
             PublishingResult previousResult = new PublishingResult(res);
@@ -208,21 +208,21 @@ namespace pellenix.publisher.core
                 {
                     actionHeader.Add(new XElement("name", action.Name));
                     actionHeader.Add(new XElement("type", "PostPublishing"));
-                    actionHeader.Add(new XElement("executed", String.Format("at {0}", DateTime.UtcNow.ToString("G", invariantCulture.DateTimeFormat))));
+                    actionHeader.Add(new XElement("executed", String.Format("at {0}", DateTime.UtcNow.ToString("G", englishUSCulture.DateTimeFormat))));
 
                     try
                     {
                         job.CurrentAction = action;
 
                         if (action.Execute(job, ref currentResult) == true)
-                            actionFooter.Add(new XElement("complete", String.Format("successfully at {0}.", DateTime.UtcNow.ToString("G", invariantCulture.DateTimeFormat))));
+                            actionFooter.Add(new XElement("complete", String.Format("successfully at {0}.", DateTime.UtcNow.ToString("G", englishUSCulture.DateTimeFormat))));
                         else
-                            actionFooter.Add(new XElement("complete", String.Format("failed at {0}. {1}", DateTime.UtcNow.ToString("G", invariantCulture.DateTimeFormat)
+                            actionFooter.Add(new XElement("complete", String.Format("failed at {0}. {1}", DateTime.UtcNow.ToString("G", englishUSCulture.DateTimeFormat)
                                                                                                         , string.IsNullOrEmpty(action.LastErrorMessage) == true ? String.Empty : action.LastErrorMessage)));
                     }
                     catch (Exception e)
                     {
-                        actionFooter.Add(new XElement("complete", String.Format("rose an exception at {0}. {1}", DateTime.UtcNow.ToString("G", invariantCulture.DateTimeFormat), e.Message)));
+                        actionFooter.Add(new XElement("complete", String.Format("rose an exception at {0}. {1}", DateTime.UtcNow.ToString("G", englishUSCulture.DateTimeFormat), e.Message)));
                     }
 
                     List<XElement> newXMLElements = res.GetNewElements(previousResult.XML, currentResult.XML);
@@ -245,19 +245,19 @@ namespace pellenix.publisher.core
 
                 actionHeader.Add(new XElement("name", emailer.Name));
                 actionHeader.Add(new XElement("type", "PostPublishing"));
-                actionHeader.Add(new XElement("executed", String.Format("at {0}", DateTime.UtcNow.ToString("G", invariantCulture.DateTimeFormat))));
+                actionHeader.Add(new XElement("executed", String.Format("at {0}", DateTime.UtcNow.ToString("G", englishUSCulture.DateTimeFormat))));
 
                 try
                 {
                     if (emailer.Execute(job, ref currentResult) == true)
-                        actionFooter.Add(new XElement("complete", String.Format("successfully at {0}.", DateTime.UtcNow.ToString("G", invariantCulture.DateTimeFormat))));
+                        actionFooter.Add(new XElement("complete", String.Format("successfully at {0}.", DateTime.UtcNow.ToString("G", englishUSCulture.DateTimeFormat))));
                     else
-                        actionFooter.Add(new XElement("complete", String.Format("failed at {0}. {1}", DateTime.UtcNow.ToString("G", invariantCulture.DateTimeFormat)
+                        actionFooter.Add(new XElement("complete", String.Format("failed at {0}. {1}", DateTime.UtcNow.ToString("G", englishUSCulture.DateTimeFormat)
                                                                                                     , string.IsNullOrEmpty(emailer.LastErrorMessage) == true ? String.Empty : emailer.LastErrorMessage)));
                 }
                 catch (Exception e)
                 {
-                    actionFooter.Add(new XElement("complete", String.Format("rose an exception at {0}. {1}", DateTime.UtcNow.ToString("G", invariantCulture.DateTimeFormat), e.Message)));
+                    actionFooter.Add(new XElement("complete", String.Format("rose an exception at {0}. {1}", DateTime.UtcNow.ToString("G", englishUSCulture.DateTimeFormat), e.Message)));
                 }
 
                 List<XElement> newXMLElements = res.GetNewElements(previousResult.XML, currentResult.XML);
